@@ -38,12 +38,41 @@ namespace DriverUSBPhone1
         public static extern IntPtr SendMessageTimeout(IntPtr hWnd, uint Msg, int wParam, ref CopyDataStruct lParam, SendMessageTimeoutFlags fuFlags, uint uTimeout, out IntPtr lpdwResult);
 
         internal ControladorSkype controlador = new ControladorSkype();
+        internal ListBox listaPeticiones = new ListBox { Dock = DockStyle.Fill };
+        internal TextBox textoNotificacion = new TextBox { Dock = DockStyle.Top };
+        internal Button botonNotificar = new Button { Dock = DockStyle.Top, Text = "Enviar notificación" };
+
+        public Plataforma()
+        {
+            Controls.Add(listaPeticiones);
+            Controls.Add(botonNotificar);
+            Controls.Add(textoNotificacion);
+            botonNotificar.Click += (sender, e) => controlador.enviarNotificacion(textoNotificacion.Text);
+        }
 
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
             controlador.inicializarControlador(Handle.ToInt32());
             controlador.activarAPI();
+        }
+
+        /// <summary>
+        /// A client that asks for the driver is attached; each text it sends is answered by the
+        /// controller and listed with the code it returns.
+        /// </summary>
+        protected override void WndProc(ref Message m)
+        {
+            if (m.Msg == controlador.intSkypeControlAPIDiscover)
+            {
+                controlador.enviarAttach(m.WParam);
+            }
+            else if (m.Msg == ControladorSkype.WM_COPYDATA)
+            {
+                string peticion = ((CopyDataStruct)m.GetLParam(typeof(CopyDataStruct))).Data;
+                listaPeticiones.Items.Add(peticion + " -> " + controlador.procesarPeticion(peticion));
+            }
+            base.WndProc(ref m);
         }
     }
 }
