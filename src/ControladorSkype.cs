@@ -315,9 +315,7 @@ namespace DriverUSBPhone1
                     {
                         if (peticion.Substring(0, 14).Equals("SET USERSTATUS"))
                         {
-                            // This drops the first five characters of the request before echoing
-                            // it.
-                            enviarMensaje(peticion.Substring(5));
+                            enviarMensaje(peticion.Substring(4));
 
                             return 0;
                         }
@@ -337,7 +335,7 @@ namespace DriverUSBPhone1
                     {
                         if (peticion.Substring(0, 8).Equals("GET USER"))
                         {
-                            enviarMensaje(peticion.Substring(5) + " DISPLAYNAME no");
+                            enviarMensaje(peticion.Substring(4) + " DISPLAYNAME no");
 
                             return 0;
                         }
@@ -394,9 +392,8 @@ namespace DriverUSBPhone1
                     {
                         if (peticion.Substring(0, 13).Equals("GET PRIVILEGE"))
                         {
-                            // This drops the first five characters and appends " TRUE" to the
-                            // rest.
-                            enviarMensaje(peticion.Substring(5) + " TRUE");
+                            // This drops the verb and appends " TRUE" to the rest.
+                            enviarMensaje(peticion.Substring(4) + " TRUE");
 
                             return 0;
                         }

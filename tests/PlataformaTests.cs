@@ -160,6 +160,9 @@ namespace DriverUSBPhone1
         [InlineData("SET AUDIO_IN 1", "AUDIO_IN 1")]
         [InlineData("GET AUDIO_OUT", "AUDIO_OUT")]
         [InlineData("GET USERSTATUS", "USERSTATUS ONLINE")]
+        [InlineData("SET USERSTATUS ONLINE", "USERSTATUS ONLINE")]
+        [InlineData("GET USER echo123", "USER echo123 DISPLAYNAME no")]
+        [InlineData("GET PRIVILEGE SKYPEOUT", "PRIVILEGE SKYPEOUT TRUE")]
         [InlineData("call 102", "CALL 102 STATUS UNPLACED")]
         public void ElClienteRecibeLaRespuesta(string peticion, string respuesta)
         {
