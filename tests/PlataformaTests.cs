@@ -133,7 +133,7 @@ namespace DriverUSBPhone1
                 entorno.plataforma.textoNotificacion.Text = "CALL 102 STATUS RINGING";
                 entorno.plataforma.botonNotificar.PerformClick();
             }));
-            Assert.Equal("CALL 102 STATUS RINGING", Texto(Assert.Single(Esperar(desde, m => m.Msg == 0x4A))));
+            Assert.Equal("CALL 102 STATUS RINGING", Texto(Assert.Single(Esperar(desde, m => m.Msg == ControladorSkype.WM_COPYDATA))));
         }
 
         [Theory]
