@@ -7,7 +7,7 @@ namespace DriverUSBPhone1
 {
     class ControladorSkype
     {
-        int hWdn = 0;
+        int hWnd = 0;
 
         /// <summary>
         /// This is the broadcast window handle used by activarAPI.
@@ -53,7 +53,7 @@ namespace DriverUSBPhone1
         /// </summary>
         public int inicializarControlador(int ventana)
         {
-            hWdn = ventana;
+            hWnd = ventana;
             return 1;
         }
 
@@ -65,10 +65,10 @@ namespace DriverUSBPhone1
         /// </summary>
         public int activarAPI()
         {
-            if (hWdn != 0)
+            if (hWnd != 0)
             {
                 // 0xFFFF is HWND_BROADCAST, so the attach message reaches every top-level window.
-                ControladorSkype.PostMessage(broadcast, intSkypeControlAPIAttach, hWdn, 0x00008001);
+                ControladorSkype.PostMessage(broadcast, intSkypeControlAPIAttach, hWnd, 0x00008001);
 
                 return 0;
             }
@@ -85,11 +85,11 @@ namespace DriverUSBPhone1
         /// </summary>
         public int enviarAttach(IntPtr ventanaDestino)
         {
-            if (hWdn != 0)
+            if (hWnd != 0)
             {
                 aplicacionCliente = ventanaDestino;
-                ControladorSkype.PostMessage(ventanaDestino, intSkypeControlAPIAttach, hWdn, 1);
-                ControladorSkype.PostMessage(ventanaDestino, intSkypeControlAPIAttach, hWdn, 0);
+                ControladorSkype.PostMessage(ventanaDestino, intSkypeControlAPIAttach, hWnd, 1);
+                ControladorSkype.PostMessage(ventanaDestino, intSkypeControlAPIAttach, hWnd, 0);
                 return 0;
             }
             else
@@ -113,9 +113,9 @@ namespace DriverUSBPhone1
             cds.cbData = cds.Data.Length + 1;
 
             IntPtr result;
-            IntPtr hWndTmp = new IntPtr(hWdn);
+            IntPtr hWndTmp = new IntPtr(hWnd);
             // aplicacionCliente is set only by enviarAttach. Until then it is IntPtr.Zero.
-            IntPtr ret = Plataforma.SendMessageTimeout(aplicacionCliente, windowMsg, hWdn, ref cds, Plataforma.SendMessageTimeoutFlags.SMTO_NORMAL, 100, out result);
+            IntPtr ret = Plataforma.SendMessageTimeout(aplicacionCliente, windowMsg, hWnd, ref cds, Plataforma.SendMessageTimeoutFlags.SMTO_NORMAL, 100, out result);
 
 
             return 0;
@@ -136,8 +136,8 @@ namespace DriverUSBPhone1
             cds.cbData = cds.Data.Length + 1;
 
             IntPtr result;
-            IntPtr hWndTmp = new IntPtr(hWdn);
-            IntPtr ret = Plataforma.SendMessageTimeout(aplicacionCliente, windowMsg, hWdn, ref cds, Plataforma.SendMessageTimeoutFlags.SMTO_NORMAL, 100, out result);
+            IntPtr hWndTmp = new IntPtr(hWnd);
+            IntPtr ret = Plataforma.SendMessageTimeout(aplicacionCliente, windowMsg, hWnd, ref cds, Plataforma.SendMessageTimeoutFlags.SMTO_NORMAL, 100, out result);
 
 
             return 0;
