@@ -104,18 +104,16 @@ namespace DriverUSBPhone1
         /// </summary>
         private int enviarMensaje(String mensaje)
         {
-            uint windowMsg = MensajeCustom;
             Plataforma.CopyDataStruct cds = new Plataforma.CopyDataStruct();
-            cds.dwData = (IntPtr)0;
+            cds.dwData = IntPtr.Zero;
             cds.Data = mensaje;
             // The byte count is the character count plus one for the terminator, so "PONG" gives
             // 5.
             cds.cbData = cds.Data.Length + 1;
 
             IntPtr result;
-            IntPtr hWndTmp = new IntPtr(hWnd);
             // aplicacionCliente is set only by enviarAttach. Until then it is IntPtr.Zero.
-            IntPtr ret = Plataforma.SendMessageTimeout(aplicacionCliente, windowMsg, hWnd, ref cds, Plataforma.SendMessageTimeoutFlags.SMTO_NORMAL, 100, out result);
+            Plataforma.SendMessageTimeout(aplicacionCliente, MensajeCustom, hWnd, ref cds, Plataforma.SendMessageTimeoutFlags.SMTO_NORMAL, 100, out result);
 
 
             return 0;
@@ -128,16 +126,14 @@ namespace DriverUSBPhone1
         /// </summary>
         public int enviarNotificacion(String notificacion)
         {
-            uint windowMsg = MensajeCustom;
             Plataforma.CopyDataStruct cds = new Plataforma.CopyDataStruct();
-            cds.dwData = (IntPtr)0;
+            cds.dwData = IntPtr.Zero;
             cds.Data = notificacion;
             //Doblar el cbData (como requiere Skype) crea problemas en llamadas hostiles. POR ESO SE DISMINUYO este valor
             cds.cbData = cds.Data.Length + 1;
 
             IntPtr result;
-            IntPtr hWndTmp = new IntPtr(hWnd);
-            IntPtr ret = Plataforma.SendMessageTimeout(aplicacionCliente, windowMsg, hWnd, ref cds, Plataforma.SendMessageTimeoutFlags.SMTO_NORMAL, 100, out result);
+            Plataforma.SendMessageTimeout(aplicacionCliente, MensajeCustom, hWnd, ref cds, Plataforma.SendMessageTimeoutFlags.SMTO_NORMAL, 100, out result);
 
 
             return 0;
