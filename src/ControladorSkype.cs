@@ -202,9 +202,8 @@ namespace DriverUSBPhone1
                             retTonos += 20;
                             return retTonos;
                         }
-                        catch (Exception e)
+                        catch (Exception)
                         {
-                            e.ToString();
                             return 55;
                         }
                     }
@@ -401,9 +400,8 @@ namespace DriverUSBPhone1
                         return 38;
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    e.ToString();
                 }
 
 
