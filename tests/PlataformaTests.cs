@@ -54,7 +54,7 @@ namespace DriverUSBPhone1
     public class PlataformaTests : IClassFixture<Entorno>
     {
         readonly Entorno entorno;
-        readonly ControladorSkype mensajes = new ControladorSkype();
+        readonly ControladorSkype controladorSinVentana = new ControladorSkype();
 
         public PlataformaTests(Entorno entorno)
         {
@@ -95,23 +95,23 @@ namespace DriverUSBPhone1
         [Fact]
         public void AlArrancarAvisaATodasLasVentanasQueLaApiEstaDisponible()
         {
-            List<Message> avisos = Esperar(0, m => m.Msg == mensajes.intSkypeControlAPIAttach && m.LParam == (IntPtr)0x8001);
+            List<Message> avisos = Esperar(0, m => m.Msg == controladorSinVentana.intSkypeControlAPIAttach && m.LParam == (IntPtr)0x8001);
             Assert.Equal(entorno.hDriver, Assert.Single(avisos).WParam);
         }
 
         [Fact]
         public void SinVentanaNiSeActivaNiSeAdjunta()
         {
-            Assert.Equal(1, mensajes.activarAPI());
-            Assert.Equal(1, mensajes.enviarAttach(entorno.hCliente));
+            Assert.Equal(1, controladorSinVentana.activarAPI());
+            Assert.Equal(1, controladorSinVentana.enviarAttach(entorno.hCliente));
         }
 
         [Fact]
         public void UnClienteQueBuscaAlDriverQuedaAdjunto()
         {
             int desde = entorno.cliente.recibidos.Count;
-            ControladorSkype.PostMessage(0xFFFF, mensajes.intSkypeControlAPIDiscover, entorno.hCliente.ToInt32(), 0);
-            List<Message> attach = Esperar(desde, m => m.Msg == mensajes.intSkypeControlAPIAttach, 2);
+            ControladorSkype.PostMessage(0xFFFF, controladorSinVentana.intSkypeControlAPIDiscover, entorno.hCliente.ToInt32(), 0);
+            List<Message> attach = Esperar(desde, m => m.Msg == controladorSinVentana.intSkypeControlAPIAttach, 2);
             Assert.Equal(new[] { 1, 0 }, attach.Select(m => m.LParam.ToInt32()));
             Assert.All(attach, m => Assert.Equal(entorno.hDriver, m.WParam));
         }
@@ -152,7 +152,7 @@ namespace DriverUSBPhone1
         [InlineData(null, 1)]
         public void CadaPeticionDaSuCodigo(string peticion, int codigo)
         {
-            Assert.Equal(codigo, mensajes.procesarPeticion(peticion));
+            Assert.Equal(codigo, controladorSinVentana.procesarPeticion(peticion));
         }
 
         [Theory]
